@@ -40,7 +40,6 @@ namespace dvp2_tuner.Tests
             typeof(SerialPort).GetMethod("OnDataReceived", Hidden, null, new[] { typeof(SerialDataReceivedEventArgs) }, null).Invoke(port, new[] { args });
         }
 
-
         [Fact]
         public void Port_is_found_and_frames_go_both_ways()
         {

@@ -23,7 +23,6 @@ namespace dvp2_tuner.Tests
             form.Close();
         }
 
-
         [Fact]
         public void Link_comes_up_and_a_sent_frame_comes_back()
         {
