@@ -66,6 +66,9 @@ namespace dvp2_tuner
 
         protected override void Dispose(bool disposing)
         {
+            if( disposing && handle != (IntPtr)(-1) ) {
+                closeHandle();
+            }
             if( disposing && ( components != null ) ) {
                 components.Dispose();
             }
