@@ -324,12 +324,12 @@ namespace dvp2_tuner
             int ret = 2;
             switch( c ) {
             case 0xC0:
-                addr[offset] = (byte)BCSP_DATA81_CHAR;
-                addr[offset + 1] = (byte)BCSP_DATA81_DC1_CHAR;
+                addr[offset] = BCSP_DATA81_CHAR;
+                addr[offset + 1] = BCSP_DATA81_DC1_CHAR;
                 break;
-            case 0xDB:
-                addr[offset] = (byte)BCSP_DATA81_CHAR;
-                addr[offset + 1] = (byte)BCSP_DATA81_DB1_CHAR;
+            case BCSP_DATA81_CHAR:
+                addr[offset] = BCSP_DATA81_CHAR;
+                addr[offset + 1] = BCSP_DATA81_DB1_CHAR;
                 break;
             default:
                 addr[offset] = c;
@@ -346,13 +346,11 @@ namespace dvp2_tuner
         /// </summary>
         private void unslip_one_byte(byte b)
         {
-            byte escstate = this.rx_esc_state;
-
-            switch( escstate ) {
+            switch( this.rx_esc_state ) {
             case (byte)rx_esc_s.BCSP_ESCSTATE_NOESC:
 
                 switch (b) {
-                case (byte)BCSP_DATA81_CHAR:
+                case BCSP_DATA81_CHAR:
                     this.rx_esc_state = (byte)rx_esc_s.BCSP_ESCSTATE_ESC;
                     break;
                 default:
@@ -371,7 +369,7 @@ namespace dvp2_tuner
 
                 switch( b ) {
                 // Escape code and packet delimiter
-                case (byte)BCSP_DATA81_DC1_CHAR:
+                case BCSP_DATA81_DC1_CHAR:
                     this.unslip[this.ofs++] = (byte)BCSP_MSGDELIM_CHAR;
 
                     if (this.rx_state != (byte)rx_s.BCSP_W4_CRC) {
@@ -383,11 +381,11 @@ namespace dvp2_tuner
                     break;
 
                 // Escape code and escape code
-                case (byte)BCSP_DATA81_DB1_CHAR:
-                    this.unslip[this.ofs++] = (byte)BCSP_DATA81_CHAR;
+                case BCSP_DATA81_DB1_CHAR:
+                    this.unslip[this.ofs++] = BCSP_DATA81_CHAR;
 
                     if (this.rx_state != (byte)rx_s.BCSP_W4_CRC) {
-                        crc_update(ref message_crc, (byte)BCSP_DATA81_CHAR);
+                        crc_update(ref message_crc, BCSP_DATA81_CHAR);
                     }
 
                     this.rx_esc_state = (byte)rx_esc_s.BCSP_ESCSTATE_NOESC;
@@ -416,8 +414,7 @@ namespace dvp2_tuner
         /// </summary>
         private void doRecv(byte[] data)
         {
-            byte[] pData = data;
-            for (int i=0; i<pData.Length; i++) {
+            for (int i=0; i<data.Length; i++) {
                 byte c = data[i];
                 bool rerun = true;
 
@@ -485,7 +482,7 @@ namespace dvp2_tuner
                         }
 
                         /* Extract packet length and check buffer space */
-                        this.rx_count = (int)getUInt16(hdr, 2);
+                        this.rx_count = getUInt16(hdr, 2);
 
                         // A length of exactly 4096 still fits rx_buff; anything larger is dropped.
                         if (this.rx_count > UARTSP_RX_BUFF_SIZE) {
@@ -567,7 +564,7 @@ namespace dvp2_tuner
                 SIUSBXP.SI_GetNumDevices(ref dev);
                 if( dev > 0 ) {
                     if( handle == (IntPtr)(-1) ) {
-                        status = SIUSBXP.SI_Open((uint)openPort, ref handle);
+                        status = SIUSBXP.SI_Open(openPort, ref handle);
                         if( status == SIUSBXP.SI_SUCCESS ) {
                             // Queued data is flushed before the first status request goes out.
                             SIUSBXP.SI_FlushBuffers(handle, 1, 1);
@@ -593,8 +590,8 @@ namespace dvp2_tuner
                         if (numBytes > 0) {
                             byte[] readBuffer = new byte[numBytes];
 
-                            status = SIUSBXP.SI_Read(handle, readBuffer, numBytes, ref numBytesReadSoFar, (IntPtr)0);
-                            if (status == 0) {
+                            status = SIUSBXP.SI_Read(handle, readBuffer, numBytes, ref numBytesReadSoFar, IntPtr.Zero);
+                            if (status == SIUSBXP.SI_SUCCESS) {
                                 doRecv(readBuffer);                          
                             }
                         }
