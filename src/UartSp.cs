@@ -95,7 +95,7 @@ namespace dvp2_tuner {
     }
 
     private bool send_blanc() {
-      byte[] buf = new byte[] { (byte)0, (byte)0 };
+      byte[] buf = new byte[] { 0, 0 };
       // Only one zero byte is written, although the buffer holds two.
       return spWrite(buf, 1);
     }
@@ -116,8 +116,8 @@ namespace dvp2_tuner {
 
   /*******************************************************************************************/
     private void clean() {
-      rx_esc_state = 0;
-      rx_state = 0;
+      rx_esc_state = (byte)rx_esc_s.BCSP_ESCSTATE_NOESC;
+      rx_state = (byte)rx_s.BCSP_W4_PKT_DELIMITER;
       rx_count = 0;
       ofs = 0;
       // clean() also restarts the timer, so the constructor starts the keep-alive and discovery
@@ -169,14 +169,14 @@ namespace dvp2_tuner {
     }
 
     private int slip_msgdelim(byte[] addr, int offset) {
-      addr[offset] = (byte)0xc0;
+      addr[offset] = 0xc0;
       return 1;
     }
 
     public bool uspSend(byte[] data, ushort size, byte code) {
       int i = 0, j = 0;
       // Worst case every byte is escaped: 2 delimiters + 2*(4 + size + 2) must fit in 4096. So
-      // size must stay at or below 2042.
+      // size must stay at or below 2041.
       byte[] buff = new byte[UARTSP_TX_BUFF_SIZE];
       byte[] hdr = new byte[4];
       ushort crc16 = 0xffff;
@@ -208,12 +208,12 @@ namespace dvp2_tuner {
       int n = 2;
       switch (c) {
         case 0xc0:
-          addr[offset] = (byte)0xdb;
-          addr[offset + 1] = (byte)0xdc;
+          addr[offset] = 0xdb;
+          addr[offset + 1] = 0xdc;
           break;
         case 0xdb:
-          addr[offset] = (byte)0xdb;
-          addr[offset + 1] = (byte)0xdd;
+          addr[offset] = 0xdb;
+          addr[offset + 1] = 0xdd;
           break;
         default:
           addr[offset] = c;
@@ -268,8 +268,7 @@ namespace dvp2_tuner {
     protected Microsoft.Win32.RegistryKey openSubKey(string s) {
       try {
         // Any registry access failure gives null, which callers treat as "no device".
-        Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(s);
-        return k;
+        return Microsoft.Win32.Registry.LocalMachine.OpenSubKey(s);
       } catch (Exception) {
         return null;
       }
@@ -309,8 +308,7 @@ namespace dvp2_tuner {
 
     protected bool portIsOpen() {
       try {
-        bool f = serialPortSp.IsOpen;
-        return f;
+        return serialPortSp.IsOpen;
       } catch (Exception) {
         return false;
       }
@@ -335,12 +333,12 @@ namespace dvp2_tuner {
       }
     }
 
-    protected string comparePortNames(string[] v1, string v2) {
-      foreach (string o in v1) {
-        string v3 = "(" + o + ")";
+    protected string comparePortNames(string[] portNames, string friendlyName) {
+      foreach (string o in portNames) {
+        string inParentheses = "(" + o + ")";
         // The FriendlyName must contain "Silicon Labs" and the port name in parentheses. The first
-        // port in v1 that matches is returned.
-        if( v2.Contains("Silicon Labs") && v2.Contains(v3)) {
+        // port in portNames that matches is returned.
+        if( friendlyName.Contains("Silicon Labs") && friendlyName.Contains(inParentheses)) {
           return o;
         }
       }
